@@ -146,7 +146,7 @@ namespace Interface_Actualiza_Inventario
 
                                 try
                                 {
-                                    Query = "  INSERT INTO Actualiza_Inventario (sku, cantidad)";
+                                    Query = "  INSERT INTO actualiza_inventario (sku, cantidad)";
                                     Query += "	VALUES ";
                                     Query += "(@sku, @cantidad);";
                                     log.Add(Query);
