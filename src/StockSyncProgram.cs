@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using MySql.Data.MySqlClient;
@@ -33,13 +34,11 @@ namespace Interface_Actualiza_Inventario
             // Lista is pasted straight into an IN clause, so it must already be a comma-separated
             // list of quoted SKUs, such as 'A1','B2'. Blank means all articles.
             string articulos = ConfigurationManager.AppSettings["Lista"].ToString();
-            // Capacity is fixed: more than 2000 staged rows, or more than 10000 matching product
-            // ids, throws IndexOutOfRangeException partway through.
-            string[] SKU = new string[2000];
-            double[] existencias = new double[2000];
-            string[] id = new string[10000];
-            string[] sta = new string[10000];
-            double[] cant = new double[10000];
+            List<string> SKU = new List<string>();
+            List<double> existencias = new List<double>();
+            List<string> id = new List<string>();
+            List<string> sta = new List<string>();
+            List<double> cant = new List<double>();
             string cadena = "server=" + serverM + "; uid=" + uidM + ";pwd=" + pwdM + ";database=" + databaseM + "; port=" + portM.ToString();
             string cadenaS = "Data Source=" + server + "; Initial Catalog=" + database + "; User Id=" + uid + "; Password=" + pwd;
 
@@ -62,6 +61,11 @@ namespace Interface_Actualiza_Inventario
                 }
             }
             catch (MySqlException ex)
+            {
+                log.Add("Error " + ex.Source + ", Descripción " + ex.Message);
+                return;
+            }
+            catch (SqlException ex)
             {
                 log.Add("Error " + ex.Source + ", Descripción " + ex.Message);
                 return;
@@ -182,7 +186,7 @@ namespace Interface_Actualiza_Inventario
                 //Leemos registros
                 i = 0;
                 conexionM.Open();
-                // The re-read fills the fixed arrays, with i counting staged rows. Order by 1 only
+                // The re-read fills the lists, with i counting staged rows. Order by 1 only
                 // makes the processing order repeatable.
                 Query = "Select sku, cantidad from actualiza_inventario order by 1 asc;";
                 using (MySqlCommand comandoM = new MySqlCommand(Query, conexionM))
@@ -191,8 +195,8 @@ namespace Interface_Actualiza_Inventario
                     {
                         while (rdrM.Read())
                         {
-                            SKU[i] = rdrM.GetString(0);
-                            existencias[i] = rdrM.GetDouble(1);
+                            SKU.Add(rdrM.GetString(0));
+                            existencias.Add(rdrM.GetDouble(1));
                             i++;
                         }
                     }
@@ -218,11 +222,11 @@ namespace Interface_Actualiza_Inventario
                         {
                             while (rdrM.Read())
                             {
-                                id[j] = rdrM.GetString(0).ToString();
+                                id.Add(rdrM.GetString(0).ToString());
                                 // Only exactly zero is out of stock. Negative availability is
                                 // written as instock with a negative quantity.
-                                sta[j] = existencias[s] == 0 ?  "outofstock" : "instock";
-                                cant[j] = existencias[s];
+                                sta.Add(existencias[s] == 0 ?  "outofstock" : "instock");
+                                cant.Add(existencias[s]);
                                 j++;
                             }
                         }

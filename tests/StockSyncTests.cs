@@ -80,6 +80,12 @@ public class StockSyncTests
         Assert.Contains("3 registo(s) insertados", log);
         Assert.Contains("4 registo(s) actualizados", log);
         Assert.EndsWith("Fin de Proceso\n" + Environment.NewLine, log);
+
+        SetErp("DELETE FROM Art; DELETE FROM ArtDisponible; INSERT INTO Art SELECT 'B' || g, 1 FROM generate_series(1, 2001) g;" +
+            "INSERT INTO ArtDisponible SELECT 'AMSPS', 'B' || g, 'AMS', 7 FROM generate_series(1, 2001) g;");
+        SetStore("(31, 'B1', 1, 'instock')");
+        Run();
+        Assert.Equal("31 7 instock 7 instock", ReadStore());
     }
 
     [Fact]
@@ -102,12 +108,15 @@ public class StockSyncTests
     }
 
     [Fact]
-    public void LogsAnUnreachableMySqlAndStops()
+    public void LogsAnUnreachableDatabaseAndStops()
     {
         SetErp(Erp);
         SetStore(Products);
         string log = Run(("PuertoM", "1"));
         Assert.Contains("Error MySql.Data, Descripción ", log);
+        Assert.DoesNotContain("Truncado de tabla", log);
+        log = Run(("ContraseniaS", "wrong"));
+        Assert.Contains("Descripción ", log);
         Assert.DoesNotContain("Truncado de tabla", log);
         Assert.Equal("11 1 instock 1 instock, 12 1 instock 1 instock, 13 1 instock 1 instock, " +
             "14 0 outofstock 0 outofstock, 15 1 instock 1 instock", ReadStore());
