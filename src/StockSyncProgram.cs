@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
+using System.Data.Common;
 using MySql.Data.MySqlClient;
 using System.Data.SqlClient;
 namespace Interface_Actualiza_Inventario
@@ -60,12 +61,7 @@ namespace Interface_Actualiza_Inventario
                     log.Add("Conexión a Sql Server");
                 }
             }
-            catch (MySqlException ex)
-            {
-                log.Add("Error " + ex.Source + ", Descripción " + ex.Message);
-                return;
-            }
-            catch (SqlException ex)
+            catch (DbException ex)
             {
                 log.Add("Error " + ex.Source + ", Descripción " + ex.Message);
                 return;
