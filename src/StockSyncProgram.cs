@@ -25,9 +25,9 @@ namespace Interface_Actualiza_Inventario
             string databaseM = ConfigurationManager.AppSettings["CatalogoM"].ToString();
             string uidM = ConfigurationManager.AppSettings["UsuarioM"].ToString();
             string pwdM = ConfigurationManager.AppSettings["ContraseniaM"].ToString();
+            int portM = int.Parse(ConfigurationManager.AppSettings["PuertoM"].ToString());
             // Ambiente 0 reads the titles table of the test database; any other value reads
             // ArtDisponible from the ERP.
-            int portM = int.Parse(ConfigurationManager.AppSettings["PuertoM"].ToString());
             int ambiente = int.Parse(ConfigurationManager.AppSettings["Ambiente"].ToString());
 
             Log log = new Log(ConfigurationManager.AppSettings["logPath"].ToString());
