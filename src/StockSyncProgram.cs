@@ -218,7 +218,7 @@ namespace Interface_Actualiza_Inventario
                         {
                             while (rdrM.Read())
                             {
-                                id.Add(rdrM.GetString(0).ToString());
+                                id.Add(rdrM.GetString(0));
                                 // Only exactly zero is out of stock. Negative availability is
                                 // written as instock with a negative quantity.
                                 sta.Add(existencias[s] == 0 ?  "outofstock" : "instock");
